@@ -88,7 +88,7 @@ internal sealed class AnalysisClient : IDisposable
             throw new Exception($"Analysis service HTTP {(int)res.StatusCode}. " +
                 (res.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden ? "Check your analysis key and organization."
             : res.StatusCode == HttpStatusCode.NotFound ? "The configured analysis model is unavailable to this account."
-            : res.StatusCode == HttpStatusCode.TooManyRequests ? "Check account quota or try again later." : "The service rejected the request; check account access and retry."));
+            : res.StatusCode == (HttpStatusCode)429 ? "Check account quota or try again later." : "The service rejected the request; check account access and retry."));
         using var doc = JsonDocument.Parse(text); var root = doc.RootElement;
         // A reply whose status is anything other than completed is rejected, so truncated output
         // never reaches deserialization; a reply without a status field is let through.
