@@ -32,8 +32,14 @@ namespace EtoWinForms
         private VerticalAlignment _vertical = VerticalAlignment.Top;
         protected override swf.Label CreateNative() => new swf.Label { AutoSize = false };
 
+        /// <summary>
+        /// A wrapping label with no width of its own is measured at most 200 px wide, so long text
+        /// wraps instead of widening its column.
+        /// </summary>
         protected override sd.Size Natural(int width)
         {
+            if (width <= 0 && Wrap != WrapMode.None)
+                width = Math.Min(200, swf.TextRenderer.MeasureText(Control.Text, Control.Font).Width + 1);
             var flags = swf.TextFormatFlags.NoPadding | (width > 0 && Wrap != WrapMode.None ? swf.TextFormatFlags.WordBreak : swf.TextFormatFlags.SingleLine);
             var size = swf.TextRenderer.MeasureText(Control.Text.Length == 0 ? " " : Control.Text, Control.Font,
                 new sd.Size(width > 0 ? width : int.MaxValue, int.MaxValue), flags);
