@@ -63,7 +63,8 @@ namespace EtoWinForms
         private Image _image;
         protected override swf.Button CreateNative()
         {
-            var button = new swf.Button { FlatStyle = swf.FlatStyle.Flat, UseVisualStyleBackColor = false };
+            // Its own colours, so that a button on a dark panel doesn't take the panel's.
+            var button = new swf.Button { FlatStyle = swf.FlatStyle.Flat, UseVisualStyleBackColor = false, BackColor = sd.SystemColors.Control };
             button.FlatAppearance.BorderColor = sd.Color.FromArgb(60, 60, 70);
             return button;
         }
@@ -241,6 +242,7 @@ namespace EtoWinForms
     public class NumericStepperHandler : ControlHandler<swf.NumericUpDown, NumericStepper, NumericStepper.ICallback>, NumericStepper.IHandler
     {
         protected override swf.NumericUpDown CreateNative() => new swf.NumericUpDown { Minimum = -1000000, Maximum = 1000000 };
+        protected override sd.Size Natural(int width) => new sd.Size(100, 24);
         protected override void Initialize() { base.Initialize(); Control.ValueChanged += (s, e) => Callback.OnValueChanged(Widget, EventArgs.Empty); }
         private static decimal Dec(double value) => (decimal)Math.Max(-1e15, Math.Min(1e15, value));
         public double Value { get => (double)Control.Value; set => Control.Value = Math.Max(Control.Minimum, Math.Min(Control.Maximum, Dec(value))); }
