@@ -98,6 +98,7 @@ namespace EtoWinForms
         private string _placeholder;
         private bool _showing, _quiet;
         protected override swf.TextBox CreateNative() => new swf.TextBox { BorderStyle = swf.BorderStyle.FixedSingle };
+        protected override sd.Size Natural(int width) => new sd.Size(150, Control.PreferredHeight);
         protected override void Initialize()
         {
             base.Initialize();
