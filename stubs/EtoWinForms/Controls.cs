@@ -27,7 +27,7 @@ namespace EtoWinForms
         /// <summary>
         /// Coalesces changes into one top-down pass over every open window after the current event.
         /// </summary>
-        public static void Request(swf.Control any)
+        public static void Request()
         {
             if (_pending || ApplicationHandler.Marshal == null) return;
             _pending = true;
@@ -134,7 +134,7 @@ namespace EtoWinForms
         /// </summary>
         protected virtual sd.Size Natural(int width) => Control.GetPreferredSize(sd.Size.Empty);
         public virtual void Arrange() { }
-        protected void Relayout() => Layout.Request(Control);
+        protected void Relayout() => Layout.Request();
 
         public virtual Color BackgroundColor
         {

@@ -202,7 +202,6 @@ namespace EtoWinForms
         public IIndirectBinding<string> ItemTextBinding { get; set; }
         public IIndirectBinding<string> ItemKeyBinding { get; set; }
         public bool ShowBorder { get; set; } = true;
-        public override Color BackgroundColor { get => base.BackgroundColor; set { base.BackgroundColor = value; } }
     }
 
     public class CheckBoxHandler : CommonHandler<swf.CheckBox, CheckBox, CheckBox.ICallback>, CheckBox.IHandler
