@@ -88,7 +88,17 @@ namespace EtoWinForms
             c.MouseUp += (s, e) => RaiseMouse("up", e, c);
             c.MouseMove += (s, e) => RaiseMouse("move", e, c);
             c.MouseDoubleClick += (s, e) => RaiseMouse("double", e, c);
-            c.MouseWheel += (s, e) => RaiseMouse("wheel", e, c);
+            c.MouseWheel += (s, e) =>
+            {
+                // WinForms sends the wheel to the focused control, then up to its form; Eto's platforms
+                // send it to the control under the mouse, so the form passes it there.
+                if (!(c is swf.Form)) return;
+                swf.Control at = c;
+                for (swf.Control child; (child = at.GetChildAtPoint(at.PointToClient(swf.Cursor.Position), swf.GetChildAtPointSkip.Invisible)) != null;) at = child;
+                while (!(at.Tag is ILayoutNode) && at.Parent != null) at = at.Parent;
+                var p = at.PointToClient(swf.Cursor.Position);
+                ((at.Tag as ILayoutNode) ?? this).RaiseMouse("wheel", new swf.MouseEventArgs(e.Button, e.Clicks, p.X, p.Y, e.Delta), at);
+            };
             c.KeyDown += (s, e) =>
             {
                 var args = new KeyEventArgs(e.KeyData.ToEto(), KeyEventType.KeyDown);
@@ -401,6 +411,8 @@ namespace EtoWinForms
         where TCallback : Window.ICallback
     {
         private WindowStyle _style = WindowStyle.Default;
+        private WindowState _state = WindowState.Normal;
+        private sd.Rectangle _restore;
         private bool _resizable = true, _located;
         protected override swf.Form CreateNative() => new swf.Form { KeyPreview = true, StartPosition = swf.FormStartPosition.CenterScreen };
 
@@ -413,7 +425,12 @@ namespace EtoWinForms
                 Callback.OnClosing(Widget, args);
                 e.Cancel = args.Cancel;
             };
-            Control.FormClosed += (s, e) => Callback.OnClosed(Widget, EventArgs.Empty);
+            Control.FormClosed += (s, e) =>
+            {
+                Callback.OnClosed(Widget, EventArgs.Empty);
+                // A closed form is disposed with its controls; its content stays usable, as in Eto.
+                if (!Control.Modal && Content?.Native() is { } content) Control.Controls.Remove(content);
+            };
             // A window loses focus when another window becomes active.
             Control.Deactivate += (s, e) => Callback.OnLostFocus(Widget, EventArgs.Empty);
             Control.LocationChanged += (s, e) => Callback.OnLocationChanged(Widget, EventArgs.Empty);
@@ -441,10 +458,19 @@ namespace EtoWinForms
         public bool Resizable { get => _resizable; set { _resizable = value; ApplyBorder(); } }
         public WindowStyle WindowStyle { get => _style; set { _style = value; ApplyBorder(); } }
         public bool Topmost { get => Control.TopMost; set => Control.TopMost = value; }
+        // Mono reports a maximized window as Normal and then can't restore it, so the stand-in
+        // maximizes to the working area itself and keeps the bounds to restore.
         public WindowState WindowState
         {
-            get => Control.WindowState switch { swf.FormWindowState.Maximized => WindowState.Maximized, swf.FormWindowState.Minimized => WindowState.Minimized, _ => WindowState.Normal };
-            set => Control.WindowState = value switch { WindowState.Maximized => swf.FormWindowState.Maximized, WindowState.Minimized => swf.FormWindowState.Minimized, _ => swf.FormWindowState.Normal };
+            get => Control.WindowState == swf.FormWindowState.Minimized ? WindowState.Minimized : _state;
+            set
+            {
+                Control.WindowState = value == WindowState.Minimized ? swf.FormWindowState.Minimized : swf.FormWindowState.Normal;
+                if (value == WindowState.Minimized || value == _state) return;
+                if (value == WindowState.Maximized) _restore = Control.Bounds;
+                Control.Bounds = value == WindowState.Maximized ? swf.Screen.FromControl(Control).WorkingArea : _restore;
+                _state = value;
+            }
         }
         public void Close() => Control.Close();
         public void BringToFront() => Control.BringToFront();
