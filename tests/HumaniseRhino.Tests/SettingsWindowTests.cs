@@ -12,16 +12,18 @@ public class SettingsWindowTests
 
     public SettingsWindowTests() => Sandbox.Reset(("RunComfyToken", "rc-saved"));
 
-    private static void InSettings(int tab, Action<swf.Form, SettingsDialog> use)
-    {
-        var panel = Ui.Studio();
-        var native = Ui.Get(() => (swf.Form)panel.ControlObject);
-        Ui.Answer(() => Ui.Button(native, "⚙").PerformClick(), settings =>
+    private static void InSettings(StudioPanel panel, int tab, Action<swf.Form, SettingsDialog> use) =>
+        Ui.Answer(() => Ui.Button((swf.Form)panel.ControlObject, "⚙").PerformClick(), settings =>
         {
             Ui.Run(() => Ui.Find<swf.TabControl>(settings, t => true).SelectedIndex = tab);
             use(settings, Ui.Get(() => Ui.Widget<SettingsDialog>(settings)));
             Ui.Run(() => Ui.Button(settings, "Close").PerformClick());
         });
+
+    private static void InSettings(int tab, Action<swf.Form, SettingsDialog> use)
+    {
+        var panel = Ui.Studio();
+        InSettings(panel, tab, use);
         Ui.Run(panel.Close);
     }
 
@@ -68,28 +70,19 @@ public class SettingsWindowTests
     public void A_custom_style_needs_a_new_name_and_a_prompt_shows_in_the_render_menu_and_can_be_deleted()
     {
         var panel = Ui.Studio();
-        var native = Ui.Get(() => (swf.Form)panel.ControlObject);
-        Ui.Answer(() => Ui.Button(native, "⚙").PerformClick(), settings =>
+        InSettings(panel, 2, (settings, dialog) =>
         {
-            var dialog = Ui.Get(() => Ui.Widget<SettingsDialog>(settings));
-            Ui.Run(() => Ui.Find<swf.TabControl>(settings, t => true).SelectedIndex = 2);
             Press(settings, "Add style");
             Ui.Run(() => { Ui.Field<TextBox>(dialog, "_newName").Text = "Morning"; Ui.Field<TextArea>(dialog, "_newPrompt").Text = "teal glass"; });
             Press(settings, "Add style");
             Ui.Run(() => Ui.Field<TextBox>(dialog, "_newName").Text = "Copper Dusk");
             Press(settings, "Add style");
-            Ui.Run(() => Ui.Button(settings, "Close").PerformClick());
         });
         Assert.Equal(new[] { "Name and prompt are both required.", "That name matches a built-in style. Pick another.", "Added 'Copper Dusk' to Render styles." }, _said);
         Assert.Contains("Copper Dusk", Ui.Get(() => Ui.Field<DropDown>(panel, "_renderStyleDropDown").Items.Select(i => i.Text).ToList()));
         Assert.Equal("teal glass", StudioSettings.CustomRenderStyles()["Copper Dusk"]);
 
-        Ui.Answer(() => Ui.Button(native, "⚙").PerformClick(), settings => Ui.Run(() =>
-        {
-            Ui.Find<swf.TabControl>(settings, t => true).SelectedIndex = 2;
-            Ui.Button(settings, "delete").PerformClick();
-            Ui.Button(settings, "Close").PerformClick();
-        }));
+        InSettings(panel, 2, (settings, _) => Ui.Run(() => Ui.Button(settings, "delete").PerformClick()));
         Assert.Empty(StudioSettings.CustomRenderStyles());
         Assert.DoesNotContain("Copper Dusk", Ui.Get(() => Ui.Field<DropDown>(panel, "_renderStyleDropDown").Items.Select(i => i.Text).ToList()));
         Ui.Run(panel.Close);

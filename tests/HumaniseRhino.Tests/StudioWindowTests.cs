@@ -250,10 +250,8 @@ public class StudioWindowTests
         Assert.StartsWith("Humanized", Ui.Click(panel, render));
         Assert.NotEqual(form, Ui.Canvas(panel));
 
-        Thread.Sleep(300);
         Ui.Mouse(canvas, "Down", Ui.Centre(Ui.Field<RectangleF>(panel, "_anglesIconRect")));
-        for (var end = DateTime.Now.AddMinutes(1); Ui.Get(() => Ui.Field<bool>(panel, "_busy")) || !Ui.Status(panel).StartsWith("Six"); Thread.Sleep(200))
-            Assert.True(DateTime.Now < end, Ui.Status(panel));
+        Assert.StartsWith("Six views ready", Ui.Wait(panel));
         Ui.Run(panel.Close);
     }
 
