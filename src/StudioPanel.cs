@@ -1105,8 +1105,8 @@ namespace HumaniseRhino
                 g.FillRectangle(selColor, hx - hs/2, hy - hs/2, hs, hs);
 
             string sizeLabel = "" + (int)sel.Width + " × " + (int)sel.Height + " px";
-            g.DrawText(new Font("Consolas", 10, FontStyle.Bold),
-                Color.FromArgb(230, 195, 100, 255), sx + 6, sy + 4, sizeLabel);
+            using (var font = new Font("Consolas", 10, FontStyle.Bold))
+                g.DrawText(font, Color.FromArgb(230, 195, 100, 255), sx + 6, sy + 4, sizeLabel);
 
             DrawSceneTools(g);
         }
@@ -1525,7 +1525,8 @@ namespace HumaniseRhino
                         var dlg    = new Eto.Forms.SaveFileDialog { FileName = "render_" + camName.Replace(" ", "_") };
                         dlg.Filters.Add(new Eto.Forms.FileFilter("PNG", new[] { ".png" }));
                         if (dlg.ShowDialog(this) == Eto.Forms.DialogResult.Ok)
-                            System.IO.File.WriteAllBytes(dlg.FileName, capturedPng);
+                            try { System.IO.File.WriteAllBytes(dlg.FileName, capturedPng); }
+                            catch (Exception ex) { Eto.Forms.MessageBox.Show(saveBtn, "Not saved: " + ex.Message, "Humanise", Eto.Forms.MessageBoxType.Warning); }
                     };
                     rowItems.Add(new Eto.Forms.StackLayout {
                         Orientation = Eto.Forms.Orientation.Vertical,
@@ -1548,13 +1549,17 @@ namespace HumaniseRhino
             saveAllBtn.Click += (s, e) => {
                 var dlg = new Eto.Forms.SelectFolderDialog { Title = "Save all renders" };
                 if (dlg.ShowDialog(this) != Eto.Forms.DialogResult.Ok) return;
+                var failed = new List<string>();
                 foreach (var item in outputs)
                 {
                     var path = System.IO.Path.Combine(dlg.Directory,
                         "render_" + item.name.Replace(" ", "_") + ".png");
-                    // Write failures are ignored so one bad file doesn't stop the others.
-                    try { System.IO.File.WriteAllBytes(path, item.png); } catch {}
+                    // A failed write doesn't stop the others; the failures are listed after.
+                    try { System.IO.File.WriteAllBytes(path, item.png); }
+                    catch (Exception ex) { failed.Add(path + ": " + ex.Message); }
                 }
+                if (failed.Count > 0)
+                    Eto.Forms.MessageBox.Show(saveAllBtn, "Not saved:\n" + string.Join("\n", failed), "Humanise", Eto.Forms.MessageBoxType.Warning);
             };
 
             var dlg2 = new Eto.Forms.Form
