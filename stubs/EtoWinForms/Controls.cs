@@ -88,11 +88,10 @@ namespace EtoWinForms
             c.MouseUp += (s, e) => RaiseMouse("up", e, c);
             c.MouseMove += (s, e) => RaiseMouse("move", e, c);
             c.MouseDoubleClick += (s, e) => RaiseMouse("double", e, c);
-            c.MouseWheel += (s, e) =>
+            // WinForms sends the wheel to the focused control, then up to its form; Eto's platforms
+            // send it to the control under the mouse, so the form passes it there.
+            if (c is swf.Form) c.MouseWheel += (s, e) =>
             {
-                // WinForms sends the wheel to the focused control, then up to its form; Eto's platforms
-                // send it to the control under the mouse, so the form passes it there.
-                if (!(c is swf.Form)) return;
                 swf.Control at = c;
                 for (swf.Control child; (child = at.GetChildAtPoint(at.PointToClient(swf.Cursor.Position), swf.GetChildAtPointSkip.Invisible)) != null;) at = child;
                 while (!(at.Tag is ILayoutNode) && at.Parent != null) at = at.Parent;
