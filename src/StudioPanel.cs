@@ -1096,7 +1096,7 @@ namespace HumaniseRhino
             g.FillRectangle(dim, sx + sw, sy, px + dw2 - (sx + sw), sh);
 
             // Selection rect
-            var selColor = Color.FromArgb(170, 30, 35, 255);
+            var selColor = BravotiaRed;
             g.DrawRectangle(selColor, sx, sy, sw, sh);
 
             // Corner handles
@@ -1106,7 +1106,7 @@ namespace HumaniseRhino
 
             string sizeLabel = "" + (int)sel.Width + " × " + (int)sel.Height + " px";
             using (var font = new Font("Consolas", 10, FontStyle.Bold))
-                g.DrawText(font, Color.FromArgb(230, 195, 100, 255), sx + 6, sy + 4, sizeLabel);
+                g.DrawText(font, AmberGlow, sx + 6, sy + 4, sizeLabel);
 
             DrawSceneTools(g);
         }
@@ -1378,8 +1378,8 @@ namespace HumaniseRhino
 
                 string studioPromptOverride =
                     StudioSettings.IsStudioPromptEdited("Heatherwick")
-                        ? "Develop architecture informed by Thomas Heatherwick and Humanise: emotional engagement, a welcoming public experience, contextual character, tactile material richness, meaningful depth and shadow, and interest at building, street and close-up distances. Prioritize the pedestrian encounter around two metres. Consider durable, repairable assemblies and long-term adaptability. Avoid monotonous repetition, arbitrary decoration and copying a signature project. These are design intentions, not proof of wellbeing, sustainability or engineering performance. Render the supplied design without redesigning it: preserve geometry, silhouette, openings, proportions, camera and composition. The selected render theme controls lighting, atmosphere and presentation; its requirements take priority over default material or lighting preferences. Express material detail only where consistent with the supplied model and theme.\nAdditional studio preferences, subject to the render preservation rules above: " + StudioSettings.GetStudioPrompt("Heatherwick")
-                        : "Develop architecture informed by Thomas Heatherwick and Humanise: emotional engagement, a welcoming public experience, contextual character, tactile material richness, meaningful depth and shadow, and interest at building, street and close-up distances. Prioritize the pedestrian encounter around two metres. Consider durable, repairable assemblies and long-term adaptability. Avoid monotonous repetition, arbitrary decoration and copying a signature project. These are design intentions, not proof of wellbeing, sustainability or engineering performance. Render the supplied design without redesigning it: preserve geometry, silhouette, openings, proportions, camera and composition. The selected render theme controls lighting, atmosphere and presentation; its requirements take priority over default material or lighting preferences. Express material detail only where consistent with the supplied model and theme.";
+                        ? DefaultPrompts.HeatherwickRenderPrompt + "\nAdditional studio preferences, subject to the render preservation rules above: " + StudioSettings.GetStudioPrompt("Heatherwick")
+                        : DefaultPrompts.HeatherwickRenderPrompt;
 
                 // Names not in the built-in lists fall back to defaults. Custom style names
                 // therefore reach the client as "Morning", and the prompt override carries their
@@ -1786,7 +1786,7 @@ namespace HumaniseRhino
 
         private static Button MakeWinBtn(string text)
         {
-            return new Button { Text = text, BackgroundColor = Color.FromArgb(0, 0, 0, 255),
+            return new Button { Text = text, BackgroundColor = BgBar,
                 TextColor = Color.FromArgb(180, 180, 190, 255), Font = new Font("Consolas", 9, FontStyle.Bold), Width = 28, Height = 24 };
         }
 
