@@ -954,14 +954,14 @@ namespace HumaniseRhino
 
         private void OnThemeChanged(object sender, EventArgs e)
         {
-            bool isR = (ThemeSel() == "Render");
+            bool isRender = (ThemeSel() == "Render");
             // The studio dropdown is always hidden; the fixed label stands in for it.
             RefreshStyleDropdowns(); _studioDropDown.Visible = false;
-            _studioLabel.Visible = isR;
+            _studioLabel.Visible = isRender;
             
             // Only show render style and cameras in Render mode
-            _renderStyleBar.Visible = isR;
-            _camerasBtn.Visible = isR;
+            _renderStyleBar.Visible = isRender;
+            _camerasBtn.Visible = isRender;
             
             _humanizeBar.Visible = ThemeSel() == "Form Finding";
             _analysisToolbar.Visible = ThemeSel() == "Human Analysis";
@@ -970,7 +970,7 @@ namespace HumaniseRhino
             // ExitEdit also resets the render button label for the new theme. SetBusy(false)
             // refreshes prompt and button enabling, which depend on the theme.
             ExitEdit(); SetBusy(false);
-            Status(ThemeSel() == "Human Analysis" ? "Set location, audience and typology · Visual Analysis" : isR ? "Render the displayed image" : "Humanize the full canvas · choose Form or Facade", TextDim);
+            Status(ThemeSel() == "Human Analysis" ? "Set location, audience and typology · Visual Analysis" : isRender ? "Render the displayed image" : "Humanize the full canvas · choose Form or Facade", TextDim);
         }
 
         private void OnRenderStyleChanged(object sender, EventArgs e)
@@ -1066,10 +1066,10 @@ namespace HumaniseRhino
             // Uniform fit with letterboxing. Example: a 1365×768 image in a 1000×800 view gives
             // scale ≈ 0.733, drawn at 1000×563, centred with py ≈ 119.
             float scale = Math.Min(vw / iw, vh / ih);
-            float dw2 = iw * scale, dh2 = ih * scale;
-            float px  = (vw - dw2) / 2f;
-            float py  = (vh - dh2) / 2f;
-            _paintRect = new RectangleF(px, py, dw2, dh2);
+            float dw = iw * scale, dh = ih * scale;
+            float px  = (vw - dw) / 2f;
+            float py  = (vh - dh) / 2f;
+            _paintRect = new RectangleF(px, py, dw, dh);
 
             g.ImageInterpolation = ImageInterpolation.High;
             g.DrawImage(_workingBitmap, _paintRect);
@@ -1090,10 +1090,10 @@ namespace HumaniseRhino
 
             // Dim outside
             var dim = new Color(0f, 0f, 0f, 0.47f);
-            g.FillRectangle(dim, px, py, dw2, sy - py);
-            g.FillRectangle(dim, px, sy + sh, dw2, py + dh2 - (sy + sh));
+            g.FillRectangle(dim, px, py, dw, sy - py);
+            g.FillRectangle(dim, px, sy + sh, dw, py + dh - (sy + sh));
             g.FillRectangle(dim, px, sy, sx - px, sh);
-            g.FillRectangle(dim, sx + sw, sy, px + dw2 - (sx + sw), sh);
+            g.FillRectangle(dim, sx + sw, sy, px + dw - (sx + sw), sh);
 
             // Selection rect
             var selColor = BravotiaRed;
@@ -1401,13 +1401,13 @@ namespace HumaniseRhino
                     if (!useMulti)
                     {
                         Status("rendering " + studio + " · " + renderStyle + "...", Amber);
-                        int step2 = 0;
+                        int step = 0;
                         var progress = new Progress<string>(msg => {
                             Application.Instance.Invoke(() => {
                                 Status(msg.ToLower(), TextDim);
                                 // Each progress message adds 7%, capped at 90 until the result
                                 // arrives. Example: the third message gives 5 + 21 = 26.
-                                if (_progressBar.Value < 90) _progressBar.Value = Math.Min(90, 5 + (++step2) * 7);
+                                if (_progressBar.Value < 90) _progressBar.Value = Math.Min(90, 5 + (++step) * 7);
                             });
                         });
                         // Takes a second snapshot instead of displayedSnapshot. This is still the
@@ -1418,8 +1418,8 @@ namespace HumaniseRhino
                             forceCustom, selectedRatio),
                             _cts.Token);
                         Application.Instance.Invoke(() => {
-                            using (var ms2 = new System.IO.MemoryStream(result))
-                            { _workingBitmap?.Dispose(); _workingBitmap = new Eto.Drawing.Bitmap(ms2); InvalidateAnalysis(); _hasGeneratedImage = true; SelectDisplayedImageSource(); _imageView.Invalidate(); _progressBar.Value = 100;
+                            using (var ms = new System.IO.MemoryStream(result))
+                            { _workingBitmap?.Dispose(); _workingBitmap = new Eto.Drawing.Bitmap(ms); InvalidateAnalysis(); _hasGeneratedImage = true; SelectDisplayedImageSource(); _imageView.Invalidate(); _progressBar.Value = 100;
                               Status("rendered  ·  save or capture another view", AmberGlow); }
                         });
                     }
@@ -1454,8 +1454,8 @@ namespace HumaniseRhino
                             Application.Instance.Invoke(() => {
                                 // Each finished render replaces the canvas in turn, so the last
                                 // camera's result is what remains displayed.
-                                using (var ms2 = new System.IO.MemoryStream(r))
-                                { _workingBitmap?.Dispose(); _workingBitmap = new Eto.Drawing.Bitmap(ms2); InvalidateAnalysis(); _hasGeneratedImage = true; SelectDisplayedImageSource(); _imageView.Invalidate(); }
+                                using (var ms = new System.IO.MemoryStream(r))
+                                { _workingBitmap?.Dispose(); _workingBitmap = new Eto.Drawing.Bitmap(ms); InvalidateAnalysis(); _hasGeneratedImage = true; SelectDisplayedImageSource(); _imageView.Invalidate(); }
                             });
                         }
 
@@ -1562,14 +1562,14 @@ namespace HumaniseRhino
                     Eto.Forms.MessageBox.Show(saveAllBtn, "Not saved:\n" + string.Join("\n", failed), "Humanise", Eto.Forms.MessageBoxType.Warning);
             };
 
-            var dlg2 = new Eto.Forms.Form
+            var batchWindow = new Eto.Forms.Form
             {
                 Title           = "Humanise · Multi-view · " + subtitle,
                 BackgroundColor = BgDeep,
                 Size            = new Eto.Drawing.Size(770, 640),
             };
 
-            dlg2.Content = new Eto.Forms.StackLayout
+            batchWindow.Content = new Eto.Forms.StackLayout
             {
                 Orientation = Eto.Forms.Orientation.Vertical,
                 Spacing     = 6,
@@ -1585,8 +1585,8 @@ namespace HumaniseRhino
                     saveAllBtn
                 }
             };
-            dlg2.Owner = this;
-            dlg2.Show();
+            batchWindow.Owner = this;
+            batchWindow.Show();
         }
 
         /// <summary>
@@ -1711,11 +1711,11 @@ namespace HumaniseRhino
             {
                 // Re-encode as JPEG to keep upload size down
                 using (var src = new System.Drawing.Bitmap(dlg.FileName))
-                using (var ms2 = new System.IO.MemoryStream())
+                using (var ms = new System.IO.MemoryStream())
                 {
-                    src.Save(ms2, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    src.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
                     // The bytes are JPEG despite the field name.
-                    _referenceImagePng = ms2.ToArray();
+                    _referenceImagePng = ms.ToArray();
                 }
                 var name = System.IO.Path.GetFileName(dlg.FileName);
                 // Display only. Example: "facade_ref.png" shows as "facade..".
@@ -1779,9 +1779,8 @@ namespace HumaniseRhino
 
         private static Button MakeBtn(string text, Color bg, int w)
         {
-            var b = new Button { Text = text, BackgroundColor = bg, TextColor = TextPrimary,
+            return new Button { Text = text, BackgroundColor = bg, TextColor = TextPrimary,
                 Font = new Font("Consolas", 8, FontStyle.Bold), Width = w, Height = 28 };
-            return b;
         }
 
         private static Button MakeWinBtn(string text)
