@@ -127,7 +127,7 @@ namespace HumaniseRhino
         private Button _refImageBtn;
         private Label _refImageLabel;
         private Panel _refImageBar;       // wrapper so we can show/hide it
-        private byte[] _referenceImagePng; // loaded from disk
+        private byte[] _referenceImageJpeg; // loaded from disk
 
 
         // Camera picker controls
@@ -1341,7 +1341,7 @@ namespace HumaniseRhino
             string renderStyle = RenderStyleSel();
 
             // Style Transfer needs a reference image.
-            if (renderStyle == "Style Transfer" && (_referenceImagePng == null || _referenceImagePng.Length == 0)) {
+            if (renderStyle == "Style Transfer" && (_referenceImageJpeg == null || _referenceImageJpeg.Length == 0)) {
                 Status("upload a reference image for style transfer", Eto.Drawing.Color.FromArgb(255, 180, 50, 255));
                 return;
             }
@@ -1360,7 +1360,7 @@ namespace HumaniseRhino
                 try
                 {
                 string prompt   = _promptBox.Text ?? "";
-                var refImg = _referenceImagePng;
+                var refImg = _referenceImageJpeg;
                 int ri  = Math.Max(0, Math.Min(_ratioDropDown.SelectedIndex, RatioW.Length-1));
                 int capW = RatioW[ri], capH = RatioH[ri];
 
@@ -1714,8 +1714,7 @@ namespace HumaniseRhino
                 using (var ms = new System.IO.MemoryStream())
                 {
                     src.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    // The bytes are JPEG despite the field name.
-                    _referenceImagePng = ms.ToArray();
+                    _referenceImageJpeg = ms.ToArray();
                 }
                 var name = System.IO.Path.GetFileName(dlg.FileName);
                 // Display only. Example: "facade_ref.png" shows as "facade..".
